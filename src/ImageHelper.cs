@@ -11,6 +11,8 @@ using System.Windows.Controls;
 using System.Threading;
 using System.Windows.Input;
 using System.Collections.Generic;
+using System.Security.Cryptography;
+using System.Text;
 using System.Windows.Threading;
 using SixLabors.ImageSharp.PixelFormats;
 using SixLabors.ImageSharp;
@@ -145,9 +147,7 @@ namespace FoGa
             // Генерируем путь к миниатюре
             string fileName = Path.GetFileNameWithoutExtension(originalImagePath);
             string fileExt = Path.GetExtension(originalImagePath);
-            string thumbnailFileName = $"{fileName}_thumb{fileExt}";
-            // Thumbnail name depends only on the source file name, so photo.jpg in two different
-            // folders maps to the same thumbnail file and the later one is served for both.
+            string thumbnailFileName = $"{fileName}_{GetPathDigest(originalImagePath)}_thumb{fileExt}";
             string thumbnailPath = Path.Combine(_thumbnailDirectory, thumbnailFileName);
             
             // Удаляем существующую миниатюру если она есть
@@ -191,6 +191,13 @@ namespace FoGa
             }
         }
         
+        // Возвращает короткий hex-отпечаток полного пути, одинаковый при каждом запуске
+        private static string GetPathDigest(string originalImagePath)
+        {
+            byte[] hash = SHA256.HashData(Encoding.UTF8.GetBytes(originalImagePath));
+            return Convert.ToHexString(hash, 0, 8);
+        }
+
         // Метод для получения пути миниатюры без запуска фоновой обработки
         public static string GetThumbPathWithoutProcessing(string originalImagePath)
         {
@@ -202,7 +209,7 @@ namespace FoGa
             // Генерируем путь к миниатюре
             string fileName = Path.GetFileNameWithoutExtension(originalImagePath);
             string fileExt = Path.GetExtension(originalImagePath);
-            string thumbnailFileName = $"{fileName}_thumb{fileExt}";
+            string thumbnailFileName = $"{fileName}_{GetPathDigest(originalImagePath)}_thumb{fileExt}";
             string thumbnailPath = Path.Combine(_thumbnailDirectory, thumbnailFileName);
             
             return thumbnailPath;
@@ -253,7 +260,7 @@ namespace FoGa
             // Генерируем путь к миниатюре
             string fileName = Path.GetFileNameWithoutExtension(originalImagePath);
             string fileExt = Path.GetExtension(originalImagePath);
-            string thumbnailFileName = $"{fileName}_thumb{fileExt}";
+            string thumbnailFileName = $"{fileName}_{GetPathDigest(originalImagePath)}_thumb{fileExt}";
             string thumbnailPath = Path.Combine(_thumbnailDirectory, thumbnailFileName);
             
             // Если миниатюра уже существует, возвращаем ее

@@ -35,9 +35,10 @@ namespace FoGa
             if (string.IsNullOrEmpty(imagePath) || !File.Exists(imagePath))
             {
                 MessageBox.Show("Файл не найден.", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
-                // Close is called from inside the constructor, before the window has been shown.
-                // The return keeps LoadImageProperties from running for a missing path.
-                this.Close();
+                // WPF cannot show a window closed before it was shown, so the window closes as soon
+                // as it has loaded and the caller's ShowDialog returns. The return keeps
+                // LoadImageProperties from running for a missing path.
+                Loaded += (s, e) => this.Close();
                 return;
             }
 
@@ -132,9 +133,6 @@ namespace FoGa
                 }
                 else
                 {
-                    // Without metadata, BitDepth is overwritten with the placeholder, even though
-                    // GetBitDepth has already set it from the pixel format.
-                    BitDepth.Text = "Нет данных";
                     Camera.Text = "Нет данных";
                     DateTaken.Text = "Нет данных";
                     ExposureInfo.Text = "Нет данных";
