@@ -42,6 +42,8 @@ namespace FoGa
         /// StartThumbnailProcessor at once could both see false and start two loops.
         /// </summary>
         private static bool _processorRunning = false;
+        // Номер последнего запущенного цикла; более старый цикл завершается
+        private static int _processorGeneration = 0;
         private static readonly string _placeholderImagePath;
         private static readonly string _thumbnailCachePath;
 
@@ -126,8 +128,8 @@ namespace FoGa
         /// <summary>
         /// Regenerates one thumbnail right away, bypassing the queue: clears the cached path and
         /// failed mark, deletes the file on disk, then builds it under _processorSemaphore. Returns
-        /// the placeholder path for a missing source or on failure, which also marks the source as
-        /// failed.
+        /// the placeholder path for a missing source, for an old file that cannot be deleted, or
+        /// when building fails, which also marks the source as failed.
         /// </summary>
         public static async Task<string> ForceRefreshThumbnail(string originalImagePath)
         {
@@ -153,10 +155,16 @@ namespace FoGa
             // Удаляем существующую миниатюру если она есть
             if (File.Exists(thumbnailPath))
             {
-                // A delete that fails leaves the old file; CreateThumbnailAsync then returns early
-                // because the target exists, and the stale thumbnail is reported as ready.
+                // A delete that fails leaves the old file, so the refresh counts as failed.
                 try { File.Delete(thumbnailPath); }
-                catch { }
+                catch { return _placeholderImagePath; }
+            }
+            
+            // Убираем старую миниатюру из кэша в памяти
+            lock (_lruLock)
+            {
+                _memoryCache.TryRemove(thumbnailPath, out _);
+                _lruList.Remove(thumbnailPath);
             }
             
             // Удаляем из списка обработки
@@ -300,7 +308,7 @@ namespace FoGa
         /// <summary>
         /// Runs one loop for the whole process, handling one request at a time with the priority
         /// queue first. When both queues are empty it polls every 50 ms instead of waiting on a
-        /// signal. The loop ends only after _processorRunning is set to false.
+        /// signal. The loop ends after _processorRunning is set to false or once a newer loop starts.
         /// </summary>
         private static void StartThumbnailProcessor()
         {
@@ -310,11 +318,12 @@ namespace FoGa
             }
             
             _processorRunning = true;
+            int generation = Interlocked.Increment(ref _processorGeneration);
             
             // Запуск фонового процесса
             Task.Run(async () => 
             {
-                while (_processorRunning)
+                while (_processorRunning && generation == _processorGeneration)
                 {
                     ThumbnailRequest request = null;
                     bool hasRequest = false;
@@ -472,9 +481,8 @@ namespace FoGa
                             }
                             catch (Exception)
                             {
-                                // This return only leaves the Task.Run lambda, so the caller sees
-                                // success with no file written.
-                                return; // Пропускаем только эту миниатюру в случае ошибки декодирования
+                                // The error reaches the caller, which marks only this source as failed.
+                                throw; // Пропускаем только эту миниатюру в случае ошибки декодирования
                             }
 
                             var firstFrame = decoder.Frames[0];

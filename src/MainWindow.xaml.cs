@@ -89,7 +89,14 @@ namespace FoGa
             {
                 ImageHelper.ClearMemoryCache();
                 Settings.Instance.AlbumStoragePath = dialog.FolderName;
-                Settings.Instance.Save();
+                try
+                {
+                    Settings.Instance.Save();
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show($"Ошибка при сохранении настроек: {ex.Message}", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
                 LoadFolder(dialog.FolderName);
             }
         }

@@ -64,10 +64,11 @@ namespace FoGa
                 ModifyDate.Text = fileInfo.LastWriteTime.ToString("dd.MM.yyyy HH:mm:ss");
 
                 // Загружаем метаданные изображения
+                // OnLoad without DelayCreation reads the file at once and closes it.
                 BitmapFrame bitmapFrame = BitmapFrame.Create(
                     new Uri(imagePath),
-                    BitmapCreateOptions.DelayCreation,
-                    BitmapCacheOption.None);
+                    BitmapCreateOptions.None,
+                    BitmapCacheOption.OnLoad);
 
                 // Разрешение
                 Resolution.Text = $"{bitmapFrame.PixelWidth} x {bitmapFrame.PixelHeight} пикселей";
@@ -112,18 +113,21 @@ namespace FoGa
 
                     // Параметры съемки
                     string exposureInfo = "";
-                    // The EXIF tags are read by their numeric tag id. Whatever object GetQuery
-                    // returns is written into the text through its ToString. Each part keeps a
-                    // trailing space so the next part can be appended to it.
-                    var exposureTime = metadata.GetQuery("/app1/ifd/exif/subifd:{uint=33434}");
-                    if (exposureTime != null)
-                        exposureInfo += $"Выдержка: {exposureTime}с ";
+                    // The EXIF tags are read by their numeric tag id. A rational tag comes as a
+                    // ulong with the numerator in the low 32 bits and the denominator in the high
+                    // 32 bits. Each part keeps a trailing space so the next part can be appended.
+                    var exposureTime = metadata.GetQuery("/app1/ifd/exif/{ushort=33434}");
+                    if (exposureTime is ulong exposureRational)
+                    {
+                        double seconds = (double)(uint)exposureRational / (exposureRational >> 32);
+                        exposureInfo += seconds < 1 ? $"Выдержка: 1/{Math.Round(1 / seconds)}с " : $"Выдержка: {seconds:0.#}с ";
+                    }
 
-                    var fNumber = metadata.GetQuery("/app1/ifd/exif/subifd:{uint=33437}");
-                    if (fNumber != null)
-                        exposureInfo += $"Диафрагма: f/{fNumber} ";
+                    var fNumber = metadata.GetQuery("/app1/ifd/exif/{ushort=33437}");
+                    if (fNumber is ulong fNumberRational)
+                        exposureInfo += $"Диафрагма: f/{(double)(uint)fNumberRational / (fNumberRational >> 32):0.#} ";
 
-                    var iso = metadata.GetQuery("/app1/ifd/exif/subifd:{uint=34855}");
+                    var iso = metadata.GetQuery("/app1/ifd/exif/{ushort=34855}");
                     if (iso != null)
                         exposureInfo += $"ISO: {iso}";
 

@@ -75,7 +75,7 @@ public class Settings
         {
             var serializer = new XmlSerializer(typeof(Settings));
             // FileMode.Create truncates an existing file, so the new XML replaces the old one
-            // completely. Any failure is swallowed and the settings stay unsaved.
+            // completely. Any failure is passed on to the caller.
             using (var stream = new FileStream(SettingsFilePath, FileMode.Create))
             {
                 serializer.Serialize(stream, this);
@@ -83,6 +83,8 @@ public class Settings
         }
         catch (Exception)
         {
+            // Let the caller report that the settings were not saved
+            throw;
         }
     }
 }
